@@ -1,0 +1,11 @@
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+/// <summary>
+/// Holds a calendar folder's display name and its identifier.
+/// </summary>
+public class OutlookCalendarFolder
+{
+	public string Name { get; set; }
+
+	public string Id { get; set; }
+}
