@@ -6,7 +6,6 @@ using Finkit.ManicTime.Shared.Logging;
 using Path = System.IO.Path;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
-using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking;
 
 namespace Plugins.Acrobat
 {

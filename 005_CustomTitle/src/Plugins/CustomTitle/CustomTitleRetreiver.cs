@@ -4,7 +4,6 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Finkit.ManicTime.Shared.Plugins.Api;
 using System.IO;
 using System.Text;
 
