@@ -1,15 +1,15 @@
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Time;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Time;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Common;
-using Activity = Oblatix.ManicTime.Plugins.Activities.Activity;
-using Group = Oblatix.ManicTime.Plugins.Groups.Group;
+using Finkit.ManicTime.Common;
+using Activity = Finkit.ManicTime.Plugins.Activities.Activity;
+using Group = Finkit.ManicTime.Plugins.Groups.Group;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

@@ -1,13 +1,13 @@
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Folders;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Activity = Oblatix.ManicTime.Plugins.Activities.Activity;
-using Group = Oblatix.ManicTime.Plugins.Groups.Group;
+using Activity = Finkit.ManicTime.Plugins.Activities.Activity;
+using Group = Finkit.ManicTime.Plugins.Groups.Group;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

@@ -6,7 +6,6 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.DayStartShifting;
-using Finkit.ManicTime.Shared.Plugins.Localization;
 using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace ClientPlugins.Timelines.GoogleCalendar

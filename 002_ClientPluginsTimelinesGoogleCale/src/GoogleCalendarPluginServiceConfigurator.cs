@@ -1,6 +1,6 @@
-using Finkit.ManicTime.Shared.ApplicationEvents;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
@@ -33,5 +33,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
+using ClientPlugins.Timelines.GoogleCalendar.ViewModels;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;

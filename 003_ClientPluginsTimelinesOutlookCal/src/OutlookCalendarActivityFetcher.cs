@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
 
@@ -24,7 +24,7 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
 		_globalAppSettings = globalAppSettings;
 	}
 
-	public IEnumerable<Activity> Enumerate(Oblatix.ManicTime.Plugins.Timelines.Timeline timeline, int startDate,
+	public IEnumerable<Activity> Enumerate(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, int startDate,
 		int endDate, string query, bool matchAll)
 	{
 		var settingsSnapshot = _globalAppSettings.GetSnapshot();

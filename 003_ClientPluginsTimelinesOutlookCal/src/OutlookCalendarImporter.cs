@@ -161,8 +161,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 start.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift))
                                 )
                         {
-                            // The display name is read from MessageClass, not Subject.
-                            string eventName = CallComMember(item, "MessageClass", System.Reflection.BindingFlags.GetProperty).ToString();
+                            string eventName = CallComMember(item, "Subject", System.Reflection.BindingFlags.GetProperty).ToString();
                             string eventLocation = CallComMember(item, "Location", System.Reflection.BindingFlags.GetProperty).ToString();
                             string eventDescription = CallComMember(item, "Body", System.Reflection.BindingFlags.GetProperty).ToString();
                             string eventId = CallComMember(item, "GlobalAppointmentID", System.Reflection.BindingFlags.GetProperty).ToString();

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
@@ -9,5 +10,6 @@ public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfig
         // Registered as singletons, so one loader and one fetcher instance serve every resolution.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

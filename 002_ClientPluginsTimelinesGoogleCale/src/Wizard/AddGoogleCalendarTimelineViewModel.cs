@@ -77,10 +77,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
 
                 connectionStatusVisible = value;
-                // Raises change notifications for ConnectionStatus and StatusVisibility, not for
-                // ConnectionStatusVisible itself, so bindings must target those two names.
-                OnPropertyChanged("ConnectionStatus");
-                OnPropertyChanged("StatusVisibility");
+                OnPropertyChanged(nameof(ConnectionStatusVisible));
             }
         }
 
@@ -264,8 +261,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             var calendarsToShow = CalendarList.Where(s => s.IsChecked).ToArray();
             if (!calendarsToShow.Any())
             {
-                // Passes a translation key as the message rather than translated text.
-                Error = new ArgumentException("ErrorAtLeastOneCalendar");
+                Error = new ArgumentException(Translation.Current["ErrorAtLeastOneCalendar"]);
                 ConnectionStatusVisible = true;
                 return false;
             }
