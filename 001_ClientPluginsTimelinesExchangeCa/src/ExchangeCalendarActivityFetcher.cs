@@ -8,10 +8,10 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Common.Helpers;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Time;
+using Group = Finkit.ManicTime.Plugins.Groups.Group;
 using Office365Credentials = ClientPlugins.Timelines.ExchangeCalendar.Office365Credentials;
 using Office365CalendarService = ClientPlugins.Timelines.ExchangeCalendar.Office365CalendarService;
 
@@ -57,6 +57,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 if (timeline.HasPrimaryKey)
                 {
                     DateTimeOffset minStartOfDayOffset = startTime.ToDateTimeOffset();
+
+                    // The timeline's stored credentials fetch this day into CalendarItems.
+                    credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
+                    Office365CalenderService.GetCalendarItems(startTime, startTime.AddDays(1), (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
 
                     foreach (var o365CalendarItem in Office365CalenderService.CalendarItems)
                     {

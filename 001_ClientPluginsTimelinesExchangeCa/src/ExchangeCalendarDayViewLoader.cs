@@ -6,7 +6,6 @@ using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Common.Helpers;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.AppSettings;
@@ -44,6 +43,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 foreach (Timeline timeline in enumerable1.OrderBy(a => a.AlphaNumericName))
                 {
+                    // The timeline's stored credentials fetch the range into CalendarItems.
+                    credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
+                    Office365CalenderService.GetCalendarItems(fromLocalTime, toLocalTime, (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
+
                     var activitiesList = new List<Activity>();
                
                     foreach (Office365CalendarItem o365CalendarItem in Office365CalenderService.CalendarItems)

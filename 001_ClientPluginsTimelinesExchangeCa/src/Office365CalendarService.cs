@@ -33,12 +33,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             _timelinesMessageClient = timelinesMessageClient;
         }
 
+        /// <summary>
+        /// The Graph API's base address: the setting EXCHANGE_GRAPH_URL, or Graph v1.0.
+        /// </summary>
+        private static readonly string GraphBaseUrl = Environment.GetEnvironmentVariable("EXCHANGE_GRAPH_URL") ?? "https://graph.microsoft.com/v1.0";
+
+        /// <summary>
+        /// What the last GetCalendarItems fetched.
+        /// </summary>
+        public Office365CalendarItem[] CalendarItems { get; private set; } = Array.Empty<Office365CalendarItem>();
+
+        public IEnumerable<Finkit.ManicTime.Plugins.Tags.Tag> Tags { get; set; } = Array.Empty<Finkit.ManicTime.Plugins.Tags.Tag>();
+
         public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)
         {
             // Dates are sent in the sortable "s" format with no offset, for example
             // 2024-03-01T00:00:00.
             var url =
-                $"https://graph.microsoft.com/v1.0/me/calendarview?startdatetime={from:s}&enddatetime={to:s}";
+                $"{GraphBaseUrl}/me/calendarview?startdatetime={from:s}&enddatetime={to:s}";
 
             var json = await SendAsync(url, timeline).ConfigureAwait(false);
             var value = JToken.Parse(json)["value"];
@@ -48,12 +60,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             if (value == null)
                 return null;
 
-            return JsonConvert.DeserializeObject<Office365CalendarItem[]>(value.ToString(), JsonSettings.Default);
+            return CalendarItems = JsonConvert.DeserializeObject<Office365CalendarItem[]>(value.ToString(), JsonSettings.Default);
         }
 
         public async Task<Office365TimeZoneSetting> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {
-            var url = "https://graph.microsoft.com/v1.0/me/mailboxsettings/timeZone";
+            var url = $"{GraphBaseUrl}/me/mailboxsettings/timeZone";
 
             var json = await SendAsync(url, timeline).ConfigureAwait(false);
 

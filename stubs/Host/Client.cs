@@ -22,6 +22,11 @@ namespace Finkit.ManicTime.Client.Views
 {
     public enum MessageButtons { Ok, Cancel }
 
+    public interface ITimelineFactory
+    {
+        Timeline Create(string timelineTypeName, string sourceTypeName);
+    }
+
     /// <summary>What the add/edit-timeline wizard collects.</summary>
     public class TimelineEditorWizardState
     {

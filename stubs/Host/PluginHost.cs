@@ -117,7 +117,7 @@ namespace Finkit.ManicTime.Client
             services.AddSingleton<ITranslator>(Translation.Current);
             services.AddSingleton<Finkit.ManicTime.Plugins.Timelines.ITimelineTypeRegistry>(Registries);
             services.AddSingleton<Finkit.ManicTime.Client.ActivityTimelines.ISourceTypeRegistry>(Registries);
-            services.AddSingleton<Finkit.ManicTime.Plugins.Timelines.ITimelineFactory>(Registries);
+            services.AddSingleton<Finkit.ManicTime.Client.Views.ITimelineFactory>(Registries);
             services.AddSingleton<Finkit.ManicTime.Plugins.ITimelineEntityFactory>(Registries);
             services.AddSingleton(Settings);
             services.AddSingleton(TimelinesClient);

@@ -124,11 +124,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
         }
     }
 
-    public interface ITimelineFactory
-    {
-        Timeline Create(string timelineTypeName, string sourceTypeName);
-    }
-
     public interface ITimelineTypeRegistry
     {
         void RegisterTimeline(TimelineType timelineType);

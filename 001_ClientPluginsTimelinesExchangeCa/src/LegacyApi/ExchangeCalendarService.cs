@@ -12,7 +12,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             string password,
             DateTime from, DateTime to)
         {
-            var endpoint = new Uri("https://ews-host.example/exchange.asmx");
+            var endpoint = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_URL") ?? "https://ews-host.example/exchange.asmx");
             var binding = new BasicHttpBinding();
             binding.Security.Mode = BasicHttpSecurityMode.Transport;
             binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
