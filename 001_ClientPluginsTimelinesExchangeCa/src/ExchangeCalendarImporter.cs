@@ -162,6 +162,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // shifted day start.
                 if (calendarItem.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToLocalTime()) continue;
 
+                // Drops timed items lying wholly outside from–to, as the Office 365 branch does.
+                if (!calendarItem.IsAllDayEvent && (calendarItem.Start.ToLocalTime() > to || calendarItem.End.ToLocalTime() < from)) continue;
+
                 var activity = getNewActivity();
 
                 activity.SourceId = calendarItem.ItemId.Id;
@@ -181,8 +184,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 if (!calendarItem.IsAllDayEvent)
                 {
-                    // Timed items are clipped to the unshifted from–to, with no check that they
-                    // overlap it at all.
+                    // Timed items are clipped to the unshifted from–to.
                     activity.StartTime = from > calendarItem.Start.ToLocalTime() ? from : calendarItem.Start.ToLocalTime();
                     activity.EndTime = to < calendarItem.End.ToLocalTime() ? to : calendarItem.End.ToLocalTime();
                 }

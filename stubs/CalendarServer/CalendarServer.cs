@@ -95,6 +95,12 @@ public static class CalendarServerApp
 
         app.MapPost("/ews/exchange.asmx", async (HttpRequest r) =>
         {
+            // Like EWS, a request without credentials is challenged for basic authentication.
+            if (!r.Headers.ContainsKey("Authorization"))
+            {
+                r.HttpContext.Response.Headers.WWWAuthenticate = "Basic realm=\"ews\"";
+                return Results.StatusCode(401);
+            }
             if (!HasBasic(r, data))
                 return Results.Text(SoapError("ErrorAccessDenied", "The credentials are not valid."), "text/xml");
             var request = await XDocument.LoadAsync(r.Body, LoadOptions.None, CancellationToken.None);
