@@ -81,8 +81,17 @@ switch (arguments[0])
     {
         var timeline = ReadTimeline(arguments[1]);
         var fetcher = host.Registries.ActivityFetchers[timeline.SourceTypeName];
-        foreach (var activity in fetcher.Enumerate(timeline, int.Parse(arguments[2]), int.Parse(arguments[3]), null, false))
-            Console.WriteLine(Format(activity) + "\t[" + string.Join(", ", activity.Tags.Select(t => t.Value)) + "]");
+        try
+        {
+            foreach (var activity in fetcher.Enumerate(timeline, int.Parse(arguments[2]), int.Parse(arguments[3]), null, false))
+                Console.WriteLine(Format(activity) + "\t[" + string.Join(", ", activity.Tags.Select(t => t.Value)) + "]");
+        }
+        catch (Exception error)
+        {
+            // The service's response follows the message's first line, so all its lines are kept on one.
+            Console.WriteLine($"error: {error.GetType().Name}: {string.Join(" ", error.Message.Split('\n', StringSplitOptions.RemoveEmptyEntries))}");
+            return 1;
+        }
         return 0;
     }
 

@@ -105,12 +105,13 @@ public class GoogleCalendarTests(HostFixture fixture)
     }
 
     [Fact]
-    public void Activities_come_newest_day_first_and_latest_end_first()
+    public void Activities_come_newest_day_first_and_latest_end_first_with_all_day_events_inactive_on_their_day()
     {
-        var activities = fixture.Host.Registries.ActivityFetchers[Type].Enumerate(TwoOfThreeCalendars(), 20260310, 20260312, null, false);
+        var activities = fixture.Host.Registries.ActivityFetchers[Type].Enumerate(TwoOfThreeCalendars(), 20260310, 20260312, null, false).ToArray();
 
-        Assert.Equal(new[] { "11 14:00-11 15:00 Review", "11 00:00-11 01:30 Late call", "10 22:00-11 00:00 Late call", "10 09:00-10 09:30 Standup - Room 2" },
+        Assert.Equal(new[] { "11 00:00-12 00:00 Holiday", "11 14:00-11 15:00 Review", "11 00:00-11 01:30 Late call", "10 22:00-11 00:00 Late call", "10 09:00-10 09:30 Standup - Room 2" },
             activities.Select(HostFixture.Line));
+        Assert.False(activities[0].IsActive);
     }
 }
 

@@ -39,10 +39,10 @@ public class CalendarEvent
             startDateTimeOffset.Ticks,
             tzInfo.GetUtcOffset(startDateTimeOffset));
 
-        // All-day end dates are exclusive, so one day is subtracted: a one-day event on 2-3 gets
-        // end 2-3, not 2-4.
+        // All-day end dates are exclusive and kept as given: a one-day event on 2-3 gets end 2-4,
+        // the start of the day after it.
         var endDateTimeOffset = isAllDay
-            ? DateTimeOffset.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(-1)
+            ? DateTimeOffset.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)
             : ParseDateTimeOffset(googleEvent.End.DateTimeRaw);
 
         // The end reuses the start's offset, so an event crossing a daylight-saving change keeps

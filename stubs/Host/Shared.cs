@@ -16,7 +16,7 @@ namespace Finkit.ManicTime.Shared.Logging
 {
     public static class ApplicationLog
     {
-        public static void WriteError(Exception exception) => Console.Error.WriteLine("error: " + exception);
+        public static void WriteError(Exception exception) => Console.Error.WriteLine($"log error: {exception.GetType().Name}: {exception.Message}");
 
         public static void WriteInfo(string message) => Console.Error.WriteLine("info: " + message);
     }
