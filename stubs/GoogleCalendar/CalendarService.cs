@@ -124,7 +124,6 @@ namespace Google.Apis.Calendar.v3.Data
     public class ColorDefinition
     {
         [JsonProperty("background")] public virtual string Background { get; set; }
-        [JsonProperty("foreground")] public virtual string Foreground { get; set; }
     }
 
     public class Colors
