@@ -76,9 +76,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         if (startTimeOffset >= minStartOfDayOffset.AddSeconds(dayStartShift.GetDurationInSeconds(globalAppSettings.Day))) // startTime of task bigger than timespan of day
                             break;
 
-                        // An item ending before the 24-hour mark stays whole; anything longer is
-                        // split at that mark into two activities.
-                        if ((endTimeOffset < minStartOfDayOffset.AddHours(24)))
+                        // An item ending at or before the 24-hour mark stays whole; one ending
+                        // past it is split at that mark into two activities.
+                        if ((endTimeOffset <= minStartOfDayOffset.AddHours(24)))
                         {
                             Group group = this.timelineEntityFactory.Create<Group>(timeline);
                             group.Time = startTimeOffset;
