@@ -31,15 +31,18 @@ public class ExchangeCalendarTests(HostFixture fixture)
         Assert.Null(error);
         Assert.Equal(new[] { "10 09:00-10 09:30 Standup", "10 10:00-10 11:00 Hidden", "10 22:00-11 01:30 Late call" },
             activities.Select(HostFixture.Line));
+
+        var (_, failure) = fixture.DayView(Office365Timeline("wrong"), new DateTime(2026, 3, 10), new DateTime(2026, 3, 11));
+        Assert.Contains("InvalidAuthenticationToken", failure.Message);
     }
 
     [Fact]
-    public void Activities_are_fetched_day_by_day_split_past_the_day_end_with_all_day_items_whole_and_tagged()
+    public void Activities_are_fetched_day_by_day_split_past_the_day_end_once_with_all_day_items_whole_and_tagged()
     {
         var activities = fixture.Host.Registries.ActivityFetchers[Type].Enumerate(Office365Timeline(), 20260310, 20260311, null, false).ToArray();
 
         Assert.Equal(new[] { "10 09:00-10 09:30 Standup", "10 10:00-10 11:00 Hidden", "10 22:00-11 00:00 Late call", "11 00:00-11 01:30 Late call",
-                "10 22:00-11 01:30 Late call", "11 00:00-12 00:00 Holiday", "11 14:00-11 15:00 Review" },
+                "11 00:00-12 00:00 Holiday", "11 14:00-11 15:00 Review" },
             activities.Select(HostFixture.Line));
         Assert.All(activities, a => Assert.Same(ExchangeCalendarTagReadModel.DefaultTag, Assert.Single(a.Tags)));
     }

@@ -20,6 +20,7 @@ public class PluginLoadingTests(HostFixture fixture)
             Assert.Contains(type, registries.Wizards.Keys);
         }
 
+        Assert.Equal("ManicTime_Plugin_ExchangeCalendar_Name_Default", fixture.Timeline("ManicTime/ExchangeCalendar").DisplayName);
         Assert.Equal(new[] { "AcrobatRetreiver", "CustomTitleRetreiver" }, fixture.Host.DocumentRetreivers.Select(r => r.GetType().Name));
         var failure = Assert.Single(fixture.Host.Failures);
         Assert.Equal("Plugins.Socket", failure.Plugin);

@@ -69,6 +69,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                         if (o365CalendarItem.Text == "")
                             continue;
+
+                        // An item that started before this day was listed on its own day, with the
+                        // part past that day's end already split off there.
+                        if (startTimeOffset < minStartOfDayOffset)
+                            continue;
                         
                         // Leaves the item loop at the first item starting after this day's span,
                         // which holds only while CalendarItems is sorted by start time; otherwise

@@ -33,7 +33,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         /// <summary>
         /// Loads on a worker thread, and onLoadComplete runs there once per primary-keyed timeline,
-        /// each call carrying one timeline, in AlphaNumericName order.
+        /// each call carrying one timeline, in AlphaNumericName order, or once with none when no
+        /// timeline has a primary key.
         /// </summary>
         public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
         {
@@ -41,11 +42,25 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 IEnumerable<Timeline> enumerable1 = timelinesWithTimestamps.Keys.Where(a => a.HasPrimaryKey);
 
+                // With no timeline to load, the caller is still told that loading is complete.
+                if (!enumerable1.Any())
+                    onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>(), null);
+
                 foreach (Timeline timeline in enumerable1.OrderBy(a => a.AlphaNumericName))
                 {
-                    // The timeline's stored credentials fetch the range into CalendarItems.
-                    credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
-                    Office365CalenderService.GetCalendarItems(fromLocalTime, toLocalTime, (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
+                    // The timeline's stored credentials fetch the range into CalendarItems; a
+                    // failed fetch reports a null result with its exception, and later timelines
+                    // still load.
+                    try
+                    {
+                        credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
+                        Office365CalenderService.GetCalendarItems(fromLocalTime, toLocalTime, (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
+                    }
+                    catch (Exception ex)
+                    {
+                        onLoadComplete(new Dictionary<Timeline, DayViewLoadResult> { { timeline, null } }, ex);
+                        continue;
+                    }
 
                     var activitiesList = new List<Activity>();
                
@@ -72,8 +87,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     
                     Activity[] activities = activitiesList.ToArray();
                     
-                    // The error argument is always null, so an exception thrown in this work item
-                    // never reaches the callback.
+                    // A timeline whose items were read reports no error.
                     onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>()
                     {
                         {

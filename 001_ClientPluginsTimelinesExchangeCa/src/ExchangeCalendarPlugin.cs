@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
         {
             // Only one calendar timeline may exist at a time.
-            var timelineType = new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation("Manictime_Plugin_ExchangeCalendar_Name_Default"))
+            var timelineType = new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime_Plugin_ExchangeCalendar_Name_Default"))
                 .WithAllowMultipleInstances(false);
             timelineTypeRegistry.RegisterTimeline(timelineType);
             // The display name is resolved through the timeline type's translated default name.

@@ -28,7 +28,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             };
             calendar.MaxEntriesReturned = 100;
             calendar.MaxEntriesReturnedSpecified = true;
-            return Find(client, calendar);
+            // The channel is closed after the call, or aborted once it has faulted.
+            try
+            {
+                return Find(client, calendar);
+            }
+            finally
+            {
+                if (client.State == CommunicationState.Faulted)
+                    client.Abort();
+                else
+                    client.Close();
+            }
         }
 
         private static IEnumerable<CalendarItemType> Find(ExchangeServicePortTypeClient _service,
