@@ -11,8 +11,8 @@ namespace Tests;
 
 /// <summary>
 /// The six plug-ins loaded as the host loads them, and the calendar stand-in serving the events
-/// below; the plug-ins are pointed at it through their settings, and its certificate is trusted
-/// through the user's root store for the run.
+/// below, one to a page; the plug-ins are pointed at it through their settings, and its
+/// certificate is trusted through the user's root store for the run.
 /// </summary>
 public sealed class HostFixture : IDisposable
 {
@@ -20,7 +20,7 @@ public sealed class HostFixture : IDisposable
 
     private const string Events = """
     {
-      "accessToken": "token-1", "timeZone": "UTC", "ewsUser": "ann@example.org", "ewsPassword": "secret",
+      "accessToken": "token-1", "timeZone": "UTC", "ewsUser": "ann@example.org", "ewsPassword": "secret", "pageSize": 1,
       "colors": { "1": { "background": "#a4bdfc" }, "2": { "background": "#7ae7bf" } },
       "calendars": [
         { "id": "work", "summary": "Work", "colorId": "1", "backgroundColor": "#a4bdfc", "timeZone": "UTC" },

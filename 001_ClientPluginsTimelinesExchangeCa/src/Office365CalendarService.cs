@@ -53,12 +53,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 $"{GraphBaseUrl}/me/calendarview?startdatetime={from:s}&enddatetime={to:s}";
 
             var json = await SendAsync(url, timeline).ConfigureAwait(false);
-            var value = JToken.Parse(json)["value"];
+            var page = JToken.Parse(json);
+            var value = (JArray)page["value"];
 
             // A response without a "value" array yields null rather than an empty array, so
             // callers must check for null.
             if (value == null)
                 return null;
+
+            // The service returns the events a page at a time; each next page's link is followed
+            // and its events added, until a page has no link.
+            for (var nextLink = (string)page["@odata.nextLink"]; nextLink != null; nextLink = (string)page["@odata.nextLink"])
+            {
+                page = JToken.Parse(await SendAsync(nextLink, timeline).ConfigureAwait(false));
+                value.Merge(page["value"]);
+            }
 
             return CalendarItems = JsonConvert.DeserializeObject<Office365CalendarItem[]>(value.ToString(), JsonSettings.Default);
         }

@@ -11,6 +11,7 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Json;
+using Google.Apis.Requests;
 using Google.Apis.Services;
 using Google.Apis.Util;
 using Google.Apis.Util.Store;
@@ -44,7 +45,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public async Task GetColors(string timelineKey)
         {
             var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-            var calendarService = new CalendarService(new BaseClientService.Initializer
+            using var calendarService = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credential,
                 ApplicationName = "ManicTime Google Calendar Timeline Plugin"
@@ -87,13 +88,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             }
 
             var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-            var calendarService = new CalendarService(new BaseClientService.Initializer
+            using var calendarService = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credential,
                 ApplicationName = "ManicTime Google Calendar Timeline Plugin"
             });
 
-            var calendarList = await calendarService.CalendarList.List().ExecuteAsync();
+            var calendarList = await GetCalendarList(calendarService);
             // A null calendarIds yields no groups, not every calendar; ids not in the user's list
             // are skipped silently.
             var calendarEntries = calendarList.Items.Where(entry => calendarIds?.Contains(entry.Id) == true);
@@ -126,7 +127,19 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // Expands recurring events into single instances so each occurrence in the range
             // becomes its own event.
             request.SingleEvents = true;
-            return await request.ExecuteAsync();
+            // The events come a page at a time; each next page is read through the previous
+            // page's token.
+            return new Events { Items = await new PageStreamer<Event, EventsResource.ListRequest, Events, string>(
+                (pageRequest, token) => pageRequest.PageToken = token, page => page.NextPageToken, page => page.Items).FetchAllAsync(request, CancellationToken.None) };
+        }
+
+        /// <summary>
+        /// The user's calendar list with the entries of every page.
+        /// </summary>
+        private async Task<CalendarList> GetCalendarList(CalendarService service)
+        {
+            return new CalendarList { Items = await new PageStreamer<CalendarListEntry, CalendarListResource.ListRequest, CalendarList, string>(
+                (pageRequest, token) => pageRequest.PageToken = token, page => page.NextPageToken, page => page.Items).FetchAllAsync(service.CalendarList.List(), CancellationToken.None) };
         }
 
         private Color GetColor(int argb)
@@ -140,13 +153,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
             var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-            var calendarService = new CalendarService(new BaseClientService.Initializer
+            using var calendarService = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credential,
                 ApplicationName = "ManicTime Google Calendar Timeline Plugin"
             });
 
-            var calendarList = await calendarService.CalendarList.List().ExecuteAsync();
+            var calendarList = await GetCalendarList(calendarService);
             return calendarList.Items.Select(GetCalendarListItem).ToArray();
         }
 

@@ -15,7 +15,7 @@ public record CalendarEventData(string Id, string CalendarId, string Subject, st
     string[] Categories, string Start, string End, bool IsAllDay);
 
 public record CalendarData(string AccessToken, string TimeZone, string EwsUser, string EwsPassword,
-    JsonObject Colors, JsonArray Calendars, CalendarEventData[] Events);
+    JsonObject Colors, JsonArray Calendars, CalendarEventData[] Events, int? PageSize);
 
 public static class CalendarServerApp
 {
@@ -59,7 +59,8 @@ public static class CalendarServerApp
             if (!HasBearer(r, data)) return Unauthorized();
             var from = ParseUtc(r.Query["startdatetime"]);
             var to = ParseUtc(r.Query["enddatetime"]);
-            var items = InWindow(data, null, from, to).Select(e => new JsonObject
+            var (page, next) = Page(InWindow(data, null, from, to), r, "$skip", data.PageSize ?? 10);
+            var items = page.Select(e => new JsonObject
             {
                 ["id"] = e.Id,
                 ["subject"] = e.Subject,
@@ -69,7 +70,9 @@ public static class CalendarServerApp
                 ["location"] = new JsonObject { ["displayName"] = e.Location ?? "" },
                 ["categories"] = new JsonArray((e.Categories ?? []).Select(c => (JsonNode)c).ToArray()),
             });
-            return Results.Json(new JsonObject { ["value"] = new JsonArray(items.ToArray<JsonNode>()) });
+            var nextLink = next == null ? null
+                : $"{r.Scheme}://{r.Host}{r.Path}{QueryString.Create(r.Query.Where(q => q.Key != "$skip").Append(new("$skip", next)))}";
+            return Results.Json(new JsonObject { ["value"] = new JsonArray(items.ToArray<JsonNode>()), ["@odata.nextLink"] = nextLink });
         });
         app.MapGet("/graph/v1.0/me/mailboxsettings/timeZone", (HttpRequest r) =>
             HasBearer(r, data) ? Results.Json(new { value = data.TimeZone ?? "UTC" }) : Unauthorized());
@@ -77,11 +80,16 @@ public static class CalendarServerApp
         app.MapGet("/calendar/v3/colors", (HttpRequest r) =>
             HasBearer(r, data) ? Results.Json(new JsonObject { ["calendar"] = data.Colors?.DeepClone() }) : Unauthorized());
         app.MapGet("/calendar/v3/users/me/calendarList", (HttpRequest r) =>
-            HasBearer(r, data) ? Results.Json(new JsonObject { ["items"] = data.Calendars?.DeepClone() }) : Unauthorized());
+        {
+            if (!HasBearer(r, data)) return Unauthorized();
+            var (page, next) = Page(data.Calendars ?? [], r, "pageToken", data.PageSize ?? 100);
+            return Results.Json(new JsonObject { ["items"] = new JsonArray(page.Select(c => c?.DeepClone()).ToArray()), ["nextPageToken"] = next });
+        });
         app.MapGet("/calendar/v3/calendars/{calendarId}/events", (HttpRequest r, string calendarId) =>
         {
             if (!HasBearer(r, data)) return Unauthorized();
-            var items = InWindow(data, calendarId, ParseUtc(r.Query["timeMin"]), ParseUtc(r.Query["timeMax"])).Select(e => new JsonObject
+            var (page, next) = Page(InWindow(data, calendarId, ParseUtc(r.Query["timeMin"]), ParseUtc(r.Query["timeMax"])), r, "pageToken", data.PageSize ?? 250);
+            var items = page.Select(e => new JsonObject
             {
                 ["id"] = e.Id,
                 ["summary"] = e.Subject,
@@ -90,7 +98,7 @@ public static class CalendarServerApp
                 ["start"] = GoogleTime(e, Start(e)),
                 ["end"] = GoogleTime(e, End(e)),
             });
-            return Results.Json(new JsonObject { ["items"] = new JsonArray(items.ToArray<JsonNode>()) });
+            return Results.Json(new JsonObject { ["items"] = new JsonArray(items.ToArray<JsonNode>()), ["nextPageToken"] = next });
         });
 
         app.MapPost("/ews/exchange.asmx", async (HttpRequest r) =>
@@ -142,6 +150,17 @@ public static class CalendarServerApp
 
     private static IEnumerable<CalendarEventData> InWindow(CalendarData data, string calendarId, DateTime from, DateTime to) =>
         data.Events.Where(e => (calendarId == null || e.CalendarId == calendarId) && Start(e) < to && End(e) > from).OrderBy(Start);
+
+    /// <summary>
+    /// One page of the items, from the offset in the request's paging parameter, and the offset
+    /// of the next page, or null on the last one.
+    /// </summary>
+    private static (T[] Items, string Next) Page<T>(IEnumerable<T> items, HttpRequest request, string parameter, int size)
+    {
+        var all = items.ToArray();
+        var offset = int.TryParse(request.Query[parameter], out var skip) ? skip : 0;
+        return (all.Skip(offset).Take(size).ToArray(), offset + size < all.Length ? (offset + size).ToString() : null);
+    }
 
     private static JsonObject GoogleTime(CalendarEventData e, DateTime time) => e.IsAllDay
         ? new JsonObject { ["date"] = time.ToString("yyyy-MM-dd") }

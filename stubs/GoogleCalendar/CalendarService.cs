@@ -47,7 +47,12 @@ namespace Google.Apis.Calendar.v3
         {
             this.restPath = restPath;
             InitParameters();
+            AddParameter("pageToken", "query");
         }
+
+        /// <summary>The page to return, from the previous page's NextPageToken.</summary>
+        [RequestParameter("pageToken", RequestParameterType.Query)]
+        public virtual string PageToken { get; set; }
 
         public override string MethodName => "get";
         public override string HttpMethod => "GET";
@@ -72,7 +77,14 @@ namespace Google.Apis.Calendar.v3
 
         public CalendarListResource(IClientService service) => this.service = service;
 
-        public virtual CalendarGetRequest<Data.CalendarList> List() => new(service, "users/me/calendarList");
+        public virtual ListRequest List() => new(service);
+
+        public class ListRequest : CalendarGetRequest<Data.CalendarList>
+        {
+            public ListRequest(IClientService service) : base(service, "users/me/calendarList")
+            {
+            }
+        }
     }
 
     public class EventsResource
@@ -144,6 +156,7 @@ namespace Google.Apis.Calendar.v3.Data
     public class CalendarList
     {
         [JsonProperty("items")] public virtual IList<CalendarListEntry> Items { get; set; }
+        [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
     }
 
     public class EventDateTime
@@ -166,5 +179,6 @@ namespace Google.Apis.Calendar.v3.Data
     public class Events
     {
         [JsonProperty("items")] public virtual IList<Event> Items { get; set; }
+        [JsonProperty("nextPageToken")] public virtual string NextPageToken { get; set; }
     }
 }
