@@ -1,7 +1,9 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
+using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.OutlookCalendar;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
+using Google.Apis.Calendar.v3.Data;
 using Xunit;
 
 namespace Tests;
@@ -116,6 +118,16 @@ public class GoogleCalendarTests(HostFixture fixture)
         Assert.Equal(new[] { "11 00:00-12 00:00 Holiday", "11 14:00-11 15:00 Review", "11 00:00-11 01:30 Late call", "10 22:00-11 00:00 Late call", "10 09:00-10 09:30 Standup - Room 2" },
             activities.Select(HostFixture.Line));
         Assert.False(activities[0].IsActive);
+    }
+
+    [Fact]
+    public void Event_times_are_read_in_the_event_time_zone()
+    {
+        EventDateTime At(string time) => new() { DateTimeRaw = time, TimeZone = "Europe/Berlin" };
+
+        var calendarEvent = CalendarEvent.FromGoogleEvent(new Event { Start = At("2026-03-10T08:00:00Z"), End = At("2026-03-10T09:00:00+00:00") }, "UTC");
+
+        Assert.Equal((new DateTime(2026, 3, 10, 9, 0, 0), new DateTime(2026, 3, 10, 10, 0, 0)), (calendarEvent.StartTime, calendarEvent.EndTime));
     }
 }
 

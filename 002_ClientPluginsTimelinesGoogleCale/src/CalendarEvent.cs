@@ -31,10 +31,11 @@ public class CalendarEvent
         var isAllDay = googleEvent.Start.DateTimeRaw is null;
         var startDateTimeOffset = isAllDay
             ? DateTimeOffset.ParseExact(googleEvent.Start.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)
-            : ParseDateTimeOffset(googleEvent.Start.DateTimeRaw);
+            : TimeZoneInfo.ConvertTime(ParseDateTimeOffset(googleEvent.Start.DateTimeRaw), tzInfo);
 
-        // The parsed wall-clock ticks are kept and the zone's offset at that instant is attached,
-        // so StartTime holds local time in the event's zone.
+        // A date-time is first converted into the event's zone; its wall-clock ticks are kept and
+        // the zone's offset at that instant is attached, so StartTime holds local time in the
+        // event's zone.
         var startDateTime = new DateTimeOffset(
             startDateTimeOffset.Ticks,
             tzInfo.GetUtcOffset(startDateTimeOffset));
@@ -43,7 +44,7 @@ public class CalendarEvent
         // the start of the day after it.
         var endDateTimeOffset = isAllDay
             ? DateTimeOffset.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)
-            : ParseDateTimeOffset(googleEvent.End.DateTimeRaw);
+            : TimeZoneInfo.ConvertTime(ParseDateTimeOffset(googleEvent.End.DateTimeRaw), tzInfo);
 
         // The end reuses the start's offset, so an event crossing a daylight-saving change keeps
         // the start's offset.

@@ -148,7 +148,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     ? State.EditedTimeline.DisplayName
                     : Translation.Current["Timeline_GoogleCalendarName"];
 
-                await RefreshCalendarList();
+                try
+                {
+                    await RefreshCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNewTimeline;
@@ -257,8 +264,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Timeline_GoogleCalendarName"];
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
-            // Throws if CalendarList was never loaded, for example when the list request failed.
-            var calendarsToShow = CalendarList.Where(s => s.IsChecked).ToArray();
+            // A list that was never loaded, for example when the list request failed, has no
+            // calendar to show.
+            var calendarsToShow = CalendarList?.Where(s => s.IsChecked).ToArray() ?? Array.Empty<GoogleCalendarListItem>();
             if (!calendarsToShow.Any())
             {
                 Error = new ArgumentException(Translation.Current["ErrorAtLeastOneCalendar"]);
