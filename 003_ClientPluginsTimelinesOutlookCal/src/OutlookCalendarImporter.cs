@@ -95,13 +95,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 catch (COMException)
                 {
                 }
+                catch (System.Reflection.TargetInvocationException)
+                {
+                }
 
                 // Coarse prefilter for Restrict: keeps items overlapping the range, dropping
-                // zero-length non-all-day items. The dates are written as day.month.year, and the
-                // exact bounds are checked again per item below.
-                string filter = "[Start] < '" + to.ToString("dd.MM.yyyy HH:mm") + "'" +
+                // zero-length non-all-day items. The dates are written in the user's short date
+                // and time format, as Restrict reads them, and the exact bounds are checked again
+                // per item below.
+                string filter = "[Start] < '" + to.ToString("g") + "'" +
                         " AND " +
-                        "[End] > '" + from.ToString("dd.MM.yyyy HH:mm") + "'" +
+                        "[End] > '" + from.ToString("g") + "'" +
                         " AND (" +
                         "[AllDayEvent] = true OR " +
                         "[Start] <> [End])";
@@ -226,6 +230,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         item = CallComMember(items, "GetNext", System.Reflection.BindingFlags.InvokeMethod);
                     }
 
+                    Marshal.ReleaseComObject(items);
                     Marshal.ReleaseComObject(folderItems);
                     Marshal.ReleaseComObject(calendarFolderItem);
                 }
