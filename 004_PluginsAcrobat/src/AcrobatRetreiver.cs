@@ -77,7 +77,7 @@ namespace Plugins.Acrobat
                         {
                             DocumentGroupName = Path.GetFileName(val),
                             DocumentName = val,
-                            DocumentType = "URL"
+                            DocumentType = "File"
                         };
                     }
                 }
