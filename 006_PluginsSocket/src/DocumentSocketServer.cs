@@ -33,12 +33,11 @@ public partial class DocumentSocketServer
     {
         port = EmbeddedData.GetInt(2);
         var cacheTimeout = TimeSpan.FromMinutes(EmbeddedData.GetDouble(0));
-        // The id cache is created before the socket server starts, so incoming reports with an id
-        // have somewhere to go.
+        // Both caches are created before the socket server starts, so incoming reports, with or
+        // without an id, have somewhere to go.
         DocumentCacheById = new LruCache<int?, BrowserMessage>(null, cacheTimeout, null, null, null, EmbeddedData.GetInt(1) != 0);
-        InitializeWebSocketServer();
-        
         DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, cacheTimeout, null, null, null, EmbeddedData.GetInt(1) != 0);
+        InitializeWebSocketServer();
 
         // The timer calls InitializeWebSocketServer again on every tick, not just once.
         var timer = new System.Timers.Timer

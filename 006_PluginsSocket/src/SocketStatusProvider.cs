@@ -7,14 +7,13 @@ namespace Plugins.Socket;
 public class SocketStatusProvider : IApplicationStatusProvider
 {
     /// <summary>
-    /// Returns null when no browser report exists, so other providers decide. A private-mode report
-    /// gives Private, and any other report gives NonTrackable.
+    /// A private-mode report gives Private. Without a browser report, or for an ordinary tab, it
+    /// returns null, so other providers decide and the activity is tracked.
     /// </summary>
     public ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle)
     {
         var isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
 
-        return !isPrivate.HasValue ? null :
-            isPrivate.Value ? ApplicationStatus.Private : ApplicationStatus.NonTrackable;
+        return isPrivate == true ? ApplicationStatus.Private : null;
     }
 }

@@ -56,7 +56,7 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
 
 namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
 {
-    public enum ApplicationStatus { Private, NonTrackable }
+    public enum ApplicationStatus { Private }
 
     public enum ApplicationStatusPriority { Normal, Override }
 
