@@ -63,7 +63,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             // The service returns the events a page at a time; each next page's link is followed
             // and its events added, until a page has no link.
-            for (var nextLink = (string)page["@odata.nextLink"]; nextLink != null; nextLink = (string)page["@odata.nextLink"])
+            while ((string)page["@odata.nextLink"] is string nextLink)
             {
                 page = JToken.Parse(await SendAsync(nextLink, timeline).ConfigureAwait(false));
                 value.Merge(page["value"]);
