@@ -75,7 +75,7 @@ public class ExchangeCalendarTests(HostFixture fixture)
     public void Legacy_import_reads_EWS_with_the_stored_password()
     {
         ExchangeCalendarTimeline Legacy(string password) => (ExchangeCalendarTimeline)fixture.Timeline(Type,
-            (x.ManicTimeEmailOfUser, "ann@example.org"), (x.ManicTimeAccessToken, fixture.Host.PasswordProtection.Encrypt(password)));
+            (LegacyExchangePropertyKeys.ManicTimeEmailOfUser, "ann@example.org"), (LegacyExchangePropertyKeys.ManicTimeAccessToken, fixture.Host.PasswordProtection.Encrypt(password)));
 
         Assert.Equal(new[] { "11 00:00-11 01:30 Late call", "11 00:00-12 00:00 Holiday", "11 14:00-11 15:00 Review" },
             Import(Legacy("secret"), new DateTime(2026, 3, 11)).Select(HostFixture.Line));

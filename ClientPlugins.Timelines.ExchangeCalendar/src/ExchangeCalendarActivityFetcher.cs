@@ -21,16 +21,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService Office365CalenderService;
-        private readonly IPE iIpe;
+        private readonly Office365CalendarService office365CalendarService;
+        private readonly IPE passwordProtection;
         private readonly GlobalAppSettings globalAppSettings;
 
-        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE passwordProtection, GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
-            Office365CalenderService = office365CalenderService;
-            this.iIpe = iIpe;
+            this.office365CalendarService = office365CalendarService;
+            this.passwordProtection = passwordProtection;
             this.globalAppSettings = globalAppSettings;
         }
 
@@ -60,9 +60,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                     // The timeline's stored credentials fetch this day into CalendarItems.
                     credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
-                    Office365CalenderService.GetCalendarItems(startTime, startTime.AddDays(1), (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
+                    office365CalendarService.GetCalendarItems(startTime, startTime.AddDays(1), (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
 
-                    foreach (var o365CalendarItem in Office365CalenderService.CalendarItems)
+                    foreach (var o365CalendarItem in office365CalendarService.CalendarItems)
                     {
                         DateTimeOffset startTimeOffset = o365CalendarItem.Start;
                         DateTimeOffset endTimeOffset = o365CalendarItem.End;
@@ -93,9 +93,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             activity.StartTime = startTimeOffset;
                             activity.EndTime = endTimeOffset;
 
-                            if (Office365CalenderService.Tags.Any())
+                            if (office365CalendarService.Tags.Any())
                             {
-                                IEnumerable<Finkit.ManicTime.Plugins.Tags.Tag> tags = Office365CalenderService.Tags;
+                                IEnumerable<Finkit.ManicTime.Plugins.Tags.Tag> tags = office365CalendarService.Tags;
 
                                 foreach (Finkit.ManicTime.Plugins.Tags.Tag tag in tags)
                                 {
@@ -136,9 +136,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             activity.StartTime = startTimeOffset;
                             activity.EndTime = minStartOfDayOffset.AddHours(24);
 
-                            if (Office365CalenderService.Tags.Any())
+                            if (office365CalendarService.Tags.Any())
                             {
-                                IEnumerable<Finkit.ManicTime.Plugins.Tags.Tag> tags = Office365CalenderService.Tags;
+                                IEnumerable<Finkit.ManicTime.Plugins.Tags.Tag> tags = office365CalendarService.Tags;
 
                                 foreach (Finkit.ManicTime.Plugins.Tags.Tag tag in tags)
                                 {
@@ -170,9 +170,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             // than two days is still cut into only these two pieces.
                             activity2.EndTime = minStartOfDayOffset.AddHours(24).Add(taskDurationRemainder);
 
-                            if (Office365CalenderService.Tags.Any())
+                            if (office365CalendarService.Tags.Any())
                             {
-                                IEnumerable<Finkit.ManicTime.Plugins.Tags.Tag> tags = Office365CalenderService.Tags;
+                                IEnumerable<Finkit.ManicTime.Plugins.Tags.Tag> tags = office365CalendarService.Tags;
 
                                 foreach (Finkit.ManicTime.Plugins.Tags.Tag tag in tags)
                                 {

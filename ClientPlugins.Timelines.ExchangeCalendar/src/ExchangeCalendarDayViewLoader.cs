@@ -18,16 +18,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService Office365CalenderService;
-        private readonly IPE iIpe;
+        private readonly Office365CalendarService office365CalendarService;
+        private readonly IPE passwordProtection;
         private readonly GlobalAppSettings globalAppSettings;
 
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE passwordProtection, GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
-            Office365CalenderService = office365CalenderService;
-            this.iIpe = iIpe;
+            this.office365CalendarService = office365CalendarService;
+            this.passwordProtection = passwordProtection;
             this.globalAppSettings = globalAppSettings;
         }
 
@@ -40,13 +40,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                IEnumerable<Timeline> enumerable1 = timelinesWithTimestamps.Keys.Where(a => a.HasPrimaryKey);
+                IEnumerable<Timeline> timelinesWithPrimaryKey = timelinesWithTimestamps.Keys.Where(a => a.HasPrimaryKey);
 
                 // With no timeline to load, the caller is still told that loading is complete.
-                if (!enumerable1.Any())
+                if (!timelinesWithPrimaryKey.Any())
                     onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>(), null);
 
-                foreach (Timeline timeline in enumerable1.OrderBy(a => a.AlphaNumericName))
+                foreach (Timeline timeline in timelinesWithPrimaryKey.OrderBy(a => a.AlphaNumericName))
                 {
                     // The timeline's stored credentials fetch the range into CalendarItems; a
                     // failed fetch reports a null result with its exception, and later timelines
@@ -54,7 +54,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     try
                     {
                         credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
-                        Office365CalenderService.GetCalendarItems(fromLocalTime, toLocalTime, (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
+                        office365CalendarService.GetCalendarItems(fromLocalTime, toLocalTime, (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
                     }
                     catch (Exception ex)
                     {
@@ -64,7 +64,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                     var activitiesList = new List<Activity>();
                
-                    foreach (Office365CalendarItem o365CalendarItem in Office365CalenderService.CalendarItems)
+                    foreach (Office365CalendarItem o365CalendarItem in office365CalendarService.CalendarItems)
                     {
                         // Only the local start is checked, with both bounds inclusive, so a
                         // meeting that starts in range is kept whole even when it ends after

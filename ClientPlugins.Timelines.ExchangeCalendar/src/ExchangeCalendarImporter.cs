@@ -28,14 +28,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Activity> getNewActivity,
             DateTime from,
             DateTime to,
-            Office365CalendarService office365CalenderService,
+            Office365CalendarService office365CalendarService,
             Func<string, string> decryptPassword,
             TimeSpan dayStartShift)
         {
             // Both a stored access token and the user's email must be present to use the legacy
             // service; otherwise the Office 365 token is tried.
-            if (timeline.Properties.TryGetValue(x.ManicTimeAccessToken, out var accessTokenString) &&
-                timeline.Properties.TryGetValue(x.ManicTimeEmailOfUser, out var email))
+            if (timeline.Properties.TryGetValue(LegacyExchangePropertyKeys.ManicTimeAccessToken, out var accessTokenString) &&
+                timeline.Properties.TryGetValue(LegacyExchangePropertyKeys.ManicTimeEmailOfUser, out var email))
             {
                 var calendarItems = LegacyApi.ExchangeCalendarService.GetCalendarItems(
                     (string)email,
@@ -49,8 +49,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // Blocks on the async calls with .Result, so this method waits for the service
                 // responses on the calling thread.
-                var calendarItems = office365CalenderService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
-                var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                var calendarItems = office365CalendarService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
+                var timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
                 return GetActivities(getNewActivity, getNewGroup, calendarItems, from, to, dayStartShift, timezoneSetting);
             }
             else

@@ -42,7 +42,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             }
         }
 
-        private static IEnumerable<CalendarItemType> Find(ExchangeServicePortTypeClient _service,
+        private static IEnumerable<CalendarItemType> Find(ExchangeServicePortTypeClient service,
             CalendarViewType calendar)
         {
             var request = new FindItemType();
@@ -56,14 +56,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             request.Traversal = ItemQueryTraversalType.Shallow;
             request.Item = calendar;
 
-            var CalenarItemShape = new ItemResponseShapeType()
+            var calendarItemShape = new ItemResponseShapeType()
             {
                 BaseShape = DefaultShapeNamesType.AllProperties
             };
 
-            request.ItemShape = CalenarItemShape;
+            request.ItemShape = calendarItemShape;
 
-            var findResponse = _service.FindItem(new FindItemRequest(null, null, null, null,
+            var findResponse = service.FindItem(new FindItemRequest(null, null, null, null,
                 DateTimePrecisionType.Seconds, null, request));
 
             var responseMessage = findResponse.FindItemResponse1.ResponseMessages.Items[0];

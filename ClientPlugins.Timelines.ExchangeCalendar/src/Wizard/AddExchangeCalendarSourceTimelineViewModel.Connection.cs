@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     today,
                     today.AddDays(1),
                     calendarService,
-                    pe.Decrypt,
+                    passwordProtection.Decrypt,
                     globalAppSettings.GetSnapshot().GetDayStartShift());
 
                 if (State.EditedTimeline == null)

@@ -25,7 +25,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly Office365Authentication authentication;
         private readonly Office365Credentials credentials;
         private readonly Office365CalendarService calendarService;
-        private readonly IPE pe;
+        private readonly IPE passwordProtection;
         private readonly GlobalAppSettings globalAppSettings;
         private bool check;
         private DelegateCommand testConnectionCommand;
@@ -94,14 +94,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+            Office365CalendarService office365CalendarService, IPE passwordProtection, GlobalAppSettings globalAppSettings)
         {
             this.timelineFactory = timelineFactory;
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
             this.authentication = authentication;
-            this.calendarService = office365CalenderService;
-            this.pe = iIpe;
+            this.calendarService = office365CalendarService;
+            this.passwordProtection = passwordProtection;
             this.globalAppSettings = globalAppSettings;
             Name = Translation.Current["Exchange Calendar"];
             Title = Translation.Current["Exchange Calendar"];
