@@ -73,16 +73,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.Color = ColorHelper.RgbValuesToColor(255, 38, 117);
             group.DisplayKey = group.DisplayName;
 
-            var calendarItemsList = calendarItems;
-
             var activities = new List<Activity>();
 
             // Throws if the mailbox time zone id is not a known system time zone id.
             TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(timezoneSetting.TimeZone);
 
-            for (int i = 0; i < calendarItemsList.Length; i++)
+            for (int i = 0; i < calendarItems.Length; i++)
             {
-                var calendarItem = calendarItemsList[i];
+                var calendarItem = calendarItems[i];
 
                 // All-day items are kept only when they start exactly at the shifted start of the
                 // requested day, so one spanning several days shows on its first day only.

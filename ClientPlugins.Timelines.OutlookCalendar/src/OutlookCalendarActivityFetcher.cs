@@ -41,8 +41,8 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
 				outlookCalendarTimeline.UseCategories,
 				() => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
 				() => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-				day.AsStartDateTime((TimeSpan)dayStartShift), (day + 1).AsStartDateTime((TimeSpan)dayStartShift),
-				(TimeSpan)dayStartShift);
+				day.AsStartDateTime(dayStartShift), (day + 1).AsStartDateTime(dayStartShift),
+				dayStartShift);
 
 			// Within a day, events are ordered by end time descending, keeping the whole sequence
 			// newest first.

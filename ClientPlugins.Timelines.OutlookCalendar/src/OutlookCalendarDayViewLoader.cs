@@ -59,7 +59,7 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
 										outlookCalendarTimeline.UseCategories,
 										() => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
 										() => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-										fromLocalTime, toLocalTime, (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift()),
+										fromLocalTime, toLocalTime, _globalAppSettings.GetSnapshot().GetDayStartShift()),
 									Array.Empty<Folder>(), null)), null);
 						}
 						catch (Exception exception)

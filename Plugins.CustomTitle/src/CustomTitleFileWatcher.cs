@@ -90,14 +90,14 @@ namespace Plugins.CustomTitle
           this.fileWatcher.Deleted -= new FileSystemEventHandler(this.OnFileChanged);
           this.fileWatcher.Renamed -= new RenamedEventHandler(this.OnRenamed);
           this.fileWatcher.Dispose();
-          this.fileWatcher = (FileSystemWatcher) null;
+          this.fileWatcher = null;
         }
         if (this.directoryWatcher == null)
           return;
         this.directoryWatcher.EnableRaisingEvents = Constants.fa(0) != 0;
         this.directoryWatcher.Renamed -= new RenamedEventHandler(this.OnRenamed);
         this.directoryWatcher.Dispose();
-        this.directoryWatcher = (FileSystemWatcher) null;
+        this.directoryWatcher = null;
       }
       finally
       {

@@ -29,7 +29,7 @@ internal sealed class Pair<T0, T1>
   {
     // A null or differently typed argument yields null here and falls to the false result.
     Pair<T0, T1> other = obj as Pair<T0, T1>;
-    if ((object) this == (object) other)
+    if (this == other)
       return Constants.fa(1) != 0;
     if (other != null && EqualityComparer<T0>.Default.Equals(first, other.first))
       return EqualityComparer<T1>.Default.Equals(second, other.second);
@@ -49,8 +49,8 @@ internal sealed class Pair<T0, T1>
   {
     object[] args = new object[Constants.fa(4)];
     // Null fields stay null in the argument array rather than throwing when formatted.
-    args[Constants.fa(0)] = first != null ? first.ToString() : (string) null;
-    args[Constants.fa(1)] = second != null ? second.ToString() : (string) null;
+    args[Constants.fa(0)] = first != null ? first.ToString() : null;
+    args[Constants.fa(1)] = second != null ? second.ToString() : null;
     return string.Format((IFormatProvider) null, StringDecryptor.Lookup(23502), args);
   }
 }

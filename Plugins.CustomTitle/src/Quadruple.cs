@@ -37,7 +37,7 @@ internal sealed class Quadruple<T0, T1, T2, T3>
   public override bool Equals(object obj)
   {
     Quadruple<T0, T1, T2, T3> other = obj as Quadruple<T0, T1, T2, T3>;
-    if ((object) this == (object) other)
+    if (this == other)
       return Constants.fa(1) != 0;
     // Fields are compared in declaration order and the first mismatch short-circuits; the fourth
     // is only checked when the first three match.
@@ -62,10 +62,10 @@ internal sealed class Quadruple<T0, T1, T2, T3>
     // The array size and slot indexes must match the placeholders in the looked-up format string,
     // or formatting throws.
     object[] args = new object[Constants.fa(6)];
-    args[Constants.fa(0)] = first != null ? first.ToString() : (string) null;
-    args[Constants.fa(1)] = second != null ? second.ToString() : (string) null;
-    args[Constants.fa(4)] = third != null ? third.ToString() : (string) null;
-    args[Constants.fa(7)] = fourth != null ? fourth.ToString() : (string) null;
+    args[Constants.fa(0)] = first != null ? first.ToString() : null;
+    args[Constants.fa(1)] = second != null ? second.ToString() : null;
+    args[Constants.fa(4)] = third != null ? third.ToString() : null;
+    args[Constants.fa(7)] = fourth != null ? fourth.ToString() : null;
     return string.Format((IFormatProvider) null, StringDecryptor.Lookup(23457), args);
   }
 }

@@ -172,7 +172,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
             else
             {
-                return (int)ColorHelper.RgbValuesToColor(33, 150, 243);
+                return ColorHelper.RgbValuesToColor(33, 150, 243);
             }
         }
 
