@@ -57,11 +57,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         {
                             // Location is appended as " - Location" only when present, so
                             // "Standup" at "Room 2" shows as "Standup - Room 2".
-                            var option = string.IsNullOrEmpty(e.Location) ? "" : $" - {e.Location}";
+                            var locationSuffix = string.IsNullOrEmpty(e.Location) ? "" : $" - {e.Location}";
 
                             var activity = createActivity();
                             activity.SourceId = e.Id;
-                            activity.DisplayName = $"{e.Summary}{option}";
+                            activity.DisplayName = $"{e.Summary}{locationSuffix}";
                             activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(e.Description);
                             activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(e.Description);
                             activity.Group = timelineGroup;

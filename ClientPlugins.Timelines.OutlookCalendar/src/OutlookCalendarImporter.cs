@@ -79,8 +79,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 // every item falls back to the folder's default group.
                 try
                 {
-                    var enumerable = (IEnumerable)CallComMember(nameSpace, "Categories", System.Reflection.BindingFlags.GetProperty);
-                    foreach (var outlookCategory in enumerable)
+                    var outlookCategories = (IEnumerable)CallComMember(nameSpace, "Categories", System.Reflection.BindingFlags.GetProperty);
+                    foreach (var outlookCategory in outlookCategories)
                     {
                         var group = getNewGroup();
                         group.DisplayName = CallComMember(outlookCategory, "Name", System.Reflection.BindingFlags.GetProperty).ToString();
@@ -90,7 +90,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         outlookGroups.Add(group);
                     }
 
-                    Marshal.ReleaseComObject(enumerable);
+                    Marshal.ReleaseComObject(outlookCategories);
                 }
                 catch (COMException)
                 {
@@ -144,7 +144,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     // Subject groups are per folder and keyed by lower-case subject, so "Standup"
                     // and "standup" share the first group made.
-                    var dictionary = new Dictionary<string, Group>();
+                    var subjectGroups = new Dictionary<string, Group>();
 
                     object item = CallComMember(items, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
                     while (item != null)
@@ -181,16 +181,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             else
                             {
                                 string categoryName = eventName;
-                                if (!dictionary.ContainsKey(categoryName.ToLower()))
+                                if (!subjectGroups.ContainsKey(categoryName.ToLower()))
                                 {
                                     var grp = getNewGroup();
                                     grp.DisplayName = categoryName;
                                     grp.DisplayKey = grp.DisplayName;
                                     grp.Color = RandomColorGenerator.GetRandomColor(categoryName);
                                     grp.SourceId = categoryName;
-                                    dictionary.Add(categoryName.ToLower(), grp);
+                                    subjectGroups.Add(categoryName.ToLower(), grp);
                                 }
-                                act.Group = dictionary[categoryName.ToLower()];
+                                act.Group = subjectGroups[categoryName.ToLower()];
                             }
 
                             string shortDescription =
